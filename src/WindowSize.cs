@@ -17,7 +17,7 @@ namespace TelleMex.Manager
         /// DPI over 96. The zoom is 1 when width x minHeight (height when 0) fits, else the
         /// largest that makes it fit.
         /// </summary>
-        internal static double Fit(Form form, int width, int height, Screen screen = null, double scale = 0,
+        internal static double Fit(System.Windows.Forms.Form form, int width, int height, Screen screen = null, double scale = 0,
             int minHeight = 0, bool keepPlace = false)
         {
             if (scale <= 0)
