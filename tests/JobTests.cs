@@ -102,7 +102,7 @@ namespace TelleMex.Manager.Tests
                 Assert.Equal(new[] { "os", "osOk", "ramGb", "ramOk", "freeGb", "freeOk" }, checks.Keys);
                 Assert.True((bool)checks["ramOk"]);
                 var web = (Dictionary<string, object>)((Dictionary<string, object>)folder["ports"])["web"];
-                Assert.Equal(3000, web["port"]);
+                Assert.Equal(new object[] { 3000, true }, new[] { web["port"], web["free"] });
             }
         }
 
