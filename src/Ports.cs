@@ -13,7 +13,7 @@ namespace TelleMex.Manager
     internal static class Ports
     {
         // พอร์ตที่ checkPort ไม่รับสำหรับ role อื่น
-        private static readonly int[] Reserved = { 3000, 3001, 3010, 1883, 5432, 6379 };
+        internal static readonly int[] Reserved = { 3000, 3001, 3010, 1883, 5432, 6379 };
 
         // รายการ bad ports ของ Fetch standard — เบราว์เซอร์ไม่ยอมโหลด
         private static readonly int[] BrowserBlocked =

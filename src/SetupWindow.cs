@@ -350,7 +350,7 @@ namespace TelleMex.Manager
                         // own default, or, for any role other than mqtt, if Ports.IsBrowserBlocked
                         // says so. For example, web 1883 and mqtt 3000 are rejected, while web
                         // 3000 passes the list.
-                        blocked = pnum != def && new[] { 3000, 3001, 3010, 1883, 5432, 6379 }.Contains(pnum)
+                        blocked = pnum != def && Ports.Reserved.Contains(pnum)
                                   || (role != "mqtt" && Ports.IsBrowserBlocked(pnum));
                     }
                     // free is checked only for valid ports, so an invalid port never reports free.
