@@ -14,7 +14,7 @@ namespace TelleMex.Manager
         internal static bool IsPort(string s)
         {
             return !string.IsNullOrEmpty(s) && s.Length <= 5 && s.All(c => c >= '0' && c <= '9')
-                && int.Parse(s) >= 1 && int.Parse(s) <= 65535;
+                && int.Parse(s) is int port && port >= 1 && port <= 65535;
         }
     }
 }
