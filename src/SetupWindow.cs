@@ -477,18 +477,23 @@ namespace TelleMex.Manager
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) };
                 // Checks run in order and the first failing one supplies the message: drive not
                 // ready, the Windows folder, another system folder, then a non-empty folder
-                // without install markers. An empty folder or an earlier install is accepted.
+                // without install markers, or one this account cannot list. An empty folder or an
+                // earlier install is accepted.
                 if (!new DriveInfo(root).IsReady) why = "ไม่พบไดรฟ์ " + root.TrimEnd('\\');
                 else if (string.Equals(dir, blocked[0], StringComparison.OrdinalIgnoreCase)
                          || dir.StartsWith(blocked[0] + "\\", StringComparison.OrdinalIgnoreCase))
                     why = "ติดตั้งในโฟลเดอร์ของ Windows ไม่ได้ กรุณาเลือกโฟลเดอร์อื่น";
                 else if (blocked.Any(f => !string.IsNullOrEmpty(f) && string.Equals(dir, f.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)))
                     why = "ติดตั้งในโฟลเดอร์ระบบไม่ได้ กรุณาเลือกโฟลเดอร์อื่น";
-                else if (Directory.Exists(dir)
-                         && !File.Exists(Path.Combine(dir, ".tellemex-install"))
-                         && !File.Exists(Path.Combine(dir, "app", "VERSION.json"))
-                         && Directory.EnumerateFileSystemEntries(dir).Any())
-                    why = "โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว กรุณาเลือกโฟลเดอร์ว่าง หรือเติม \\TELLEMEX ต่อท้าย";
+                else try
+                {
+                    if (Directory.Exists(dir)
+                        && !File.Exists(Path.Combine(dir, ".tellemex-install"))
+                        && !File.Exists(Path.Combine(dir, "app", "VERSION.json"))
+                        && Directory.EnumerateFileSystemEntries(dir).Any())
+                        why = "โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว กรุณาเลือกโฟลเดอร์ว่าง หรือเติม \\TELLEMEX ต่อท้าย";
+                }
+                catch (UnauthorizedAccessException) { why = "ไม่มีสิทธิ์เข้าถึงโฟลเดอร์นี้ กรุณาเลือกโฟลเดอร์อื่น"; }
             }
             if (why != null)
             {

@@ -109,7 +109,10 @@ namespace TelleMex.Manager.Tests
         [Fact]
         public void TypedFolderReasonsAndExistingInstall()
         {
-            using (var s = new Setup())
+            // Root without the rights that pass over file modes lists folders as a user account does.
+            string mono = Script(Path.Combine(Path.GetTempPath(), "tellemex-nodac"), "mono", "");
+            File.WriteAllText(mono, "#!/bin/sh\nexec setpriv --bounding-set=-dac_override,-dac_read_search mono \"$@\"\n");
+            using (var s = new Setup(mono: mono))
             {
                 Directory.CreateDirectory(Path.Combine(s.Root, "C:", "busy"));
                 File.WriteAllText(Path.Combine(s.Root, "C:", "busy", "x.txt"), "");
@@ -122,6 +125,10 @@ namespace TelleMex.Manager.Tests
                 }
                 s.Send(new { cmd = "typed", dir = @"C:\busy" });
                 Assert.StartsWith("โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว", (string)s.Reply("folderBad")["reason"]);
+                Directory.CreateDirectory(Path.Combine(s.Root, "C:", "locked"));
+                System.Diagnostics.Process.Start("chmod", "000 " + Path.Combine(s.Root, "C:", "locked")).WaitForExit();
+                s.Send(new { cmd = "typed", dir = @"C:\locked" });
+                Assert.Equal("ไม่มีสิทธิ์เข้าถึงโฟลเดอร์นี้ กรุณาเลือกโฟลเดอร์อื่น", s.Reply("folderBad")["reason"]);
                 s.Send(new { cmd = "typed", dir = @"C:\old" });
                 var old = s.Reply("folder");
                 Assert.Equal("2.0.1", old["existing"]);

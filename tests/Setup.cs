@@ -28,14 +28,14 @@ namespace TelleMex.Manager.Tests
         internal readonly Process Proc;
 
         /// <summary>
-        /// Writes info.txt when info is given, then starts exe (the built one by default) with
-        /// Root as working folder and pathFirst put first on PATH.
+        /// Writes info.txt when info is given, then starts exe (the built one by default) under
+        /// mono (or the given launcher) with Root as working folder and pathFirst put first on PATH.
         /// </summary>
-        internal Setup(string info = null, string exe = null, string pathFirst = null)
+        internal Setup(string info = null, string exe = null, string pathFirst = null, string mono = "mono")
         {
             Directory.CreateDirectory(Ipc);
             if (info != null) File.WriteAllText(Path.Combine(Ipc, "info.txt"), info);
-            var start = new ProcessStartInfo("mono", "\"" + (exe ?? Exe) + "\" --setup \"" + Ipc + "\"")
+            var start = new ProcessStartInfo(mono, "\"" + (exe ?? Exe) + "\" --setup \"" + Ipc + "\"")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
                 StandardOutputEncoding = new UTF8Encoding(false), WorkingDirectory = Root
