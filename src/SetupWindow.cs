@@ -108,7 +108,7 @@ namespace TelleMex.Manager
                     wv.NewWindowRequested += (o, a) => a.Handled = true;
                     // Every page message reaches OnMessage as a JSON string.
                     wv.WebMessageReceived += (o, a) => OnMessage(a.TryGetWebMessageAsString());
-                    wv.Navigate("https://setup.tellemex/setup.html");
+                    wv.Navigate("https://" + Host + "/setup.html");
                 }
                 catch (Exception ex)
                 {
