@@ -69,8 +69,8 @@ namespace TelleMex.Manager
             StartPosition = FormStartPosition.Manual;
             // Fit runs once the handle exists and again on every DPI change, keeping the 860x540
             // layout.
-            HandleCreated += (s, e) => Manager.WindowSize.Fit(this, 860, 540);
-            DpiChanged += (s, e) => Manager.WindowSize.Fit(this, 860, 540);
+            HandleCreated += (s, e) => WindowSize.Fit(this, 860, 540);
+            DpiChanged += (s, e) => WindowSize.Fit(this, 860, 540);
             // A missing or unreadable icon file is ignored and the default icon stays.
             try { Icon = new Icon(Path.Combine(Paths.UiDir, "tellemex.ico")); } catch { }
 
@@ -293,7 +293,7 @@ namespace TelleMex.Manager
                     double pageScale = sc.Value / _web.ZoomFactor;
                     bool sameScale = Math.Abs(pageScale - _lastPageScale) < 0.01;
                     _lastPageScale = pageScale;
-                    double zoom = Manager.WindowSize.Fit(this, 860, SetupHeight(PageHeight(m)), null, pageScale, 540, sameScale);
+                    double zoom = WindowSize.Fit(this, 860, SetupHeight(PageHeight(m)), null, pageScale, 540, sameScale);
                     // Zoom is applied only when it differs by more than 0.01, so repeated messages
                     // leave it alone.
                     if (Math.Abs(_web.ZoomFactor - zoom) > 0.01)
