@@ -406,8 +406,8 @@ namespace TelleMex.Manager
                     // Setting this first lets the following Close pass FormClosing without writing
                     // the closed markers.
                     _finished = true;
-                    bool openManager = m.TryGetValue("openManager", out object om) && om is bool && (bool)om;
-                    bool desktopIcon = m.TryGetValue("desktopIcon", out object dk) && dk is bool && (bool)dk;
+                    bool openManager = m.TryGetValue("openManager", out object om) && om is true;
+                    bool desktopIcon = m.TryGetValue("desktopIcon", out object dk) && dk is true;
                     // finished.txt carries the desktop icon choice as 1 or 0; flags that are
                     // absent or not booleans count as false.
                     Write("finished.txt", "desktopIcon=" + (desktopIcon ? 1 : 0));
